@@ -147,7 +147,7 @@ namespace LormeLin
                     if (strDefaultPrinter != fPrinterName)
                         localPrintsList.Add(fPrinterName);
                 }
-                String prints = Newtonsoft.Json.JavaScriptConvert.SerializeObject(localPrintsList.ToArray());
+                String prints = Newtonsoft.Json.JsonConvert.SerializeObject(localPrintsList.ToArray());
                 return prints;
             }
         }
@@ -162,7 +162,7 @@ namespace LormeLin
                 {
                     paperSizeList.Add(pd.PrinterSettings.PaperSizes[i].PaperName);
                 }
-                String prints = Newtonsoft.Json.JavaScriptConvert.SerializeObject(paperSizeList.ToArray());
+                String prints = Newtonsoft.Json.JsonConvert.SerializeObject(paperSizeList.ToArray());
                 return prints;
             }
 
@@ -634,7 +634,7 @@ namespace LormeLin
 
         private EmailSetting GetEmailSettingForString(string emailSettingString)
         {
-            var settings = Newtonsoft.Json.JavaScriptConvert.DeserializeObject<EmailSetting>(emailSettingString);
+            var settings = Newtonsoft.Json.JsonConvert.DeserializeObject<EmailSetting>(emailSettingString);
             return settings;
         }
 
@@ -867,7 +867,7 @@ namespace LormeLin
 
         private PrintSetting GetPrintSettingForString(string printSettingString)
         {
-            var settings = Newtonsoft.Json.JavaScriptConvert.DeserializeObject<PrintSetting>(printSettingString);
+            var settings = Newtonsoft.Json.JsonConvert.DeserializeObject<PrintSetting>(printSettingString);
             return settings;
         }
         #endregion

@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using System.Runtime.InteropServices;
 
 namespace SHDocVw
@@ -17,7 +18,6 @@ namespace SHDocVw
 
     #region delegate
 
-    [TypeLibType(16)]
     [ComVisible(false)]
     public delegate void DWebBrowserEvents2_DocumentCompleteEventHandler([In, MarshalAs(UnmanagedType.IDispatch)] object pDisp, [In, MarshalAs(UnmanagedType.Struct)] ref object URL);
 

@@ -1,0 +1,49 @@
+// Stand-in for the DSOFramer Office-document control (AxDSOFramer.AxFramerControl); Office itself is a host
+// program that is not rebuilt here. Open shows the opened file's name in the control, Close clears it.
+// The viewer calls it from its download thread, so each call runs on the control's own thread. See README.md.
+using System;
+using System.ComponentModel;
+using System.IO;
+using System.Windows.Forms;
+
+namespace AxDSOFramer
+{
+    public class AxFramerControl : Label, ISupportInitialize
+    {
+        public AxHost.State OcxState { get; set; }
+
+        public void BeginInit()
+        {
+        }
+
+        public void EndInit()
+        {
+        }
+
+        public void Open(object document, object readOnly, object progId, object webUsername, object webPassword)
+        {
+            string path = (string)document;
+            if (!File.Exists(path))
+                throw new FileNotFoundException("Cannot open the document.", path);
+            OnControlThread(() => Text = Path.GetFileName(path));
+        }
+
+        public void Close()
+        {
+            OnControlThread(() => Text = "");
+        }
+
+        public void Activate()
+        {
+            OnControlThread(() => Focus());
+        }
+
+        private void OnControlThread(MethodInvoker action)
+        {
+            if (InvokeRequired)
+                Invoke(action);
+            else
+                action();
+        }
+    }
+}
