@@ -289,8 +289,12 @@ namespace LormeLin
                     catch (WebException ex)
                     {
                         httpRes = ex.Response as HttpWebResponse;
-                        if (httpRes != null && OnError != null)
-                            OnError("1001", "url \"" + tempurl + "\" not existed or can not access.");
+                        if (httpRes == null)
+                        {
+                            if (OnError != null)
+                                OnError("1001", "url \"" + tempurl + "\" not existed or can not access.");
+                            continue;
+                        }
                     }
                     if (httpRes.StatusCode != HttpStatusCode.OK)
                     {
@@ -474,7 +478,7 @@ namespace LormeLin
                 catch (WebException ex)
                 {
                     httpRes = ex.Response as HttpWebResponse;
-                    if (httpRes != null)
+                    if (httpRes == null)
                     {
                         if (OnError != null)
                             OnError("1001", "url \"" + fileUrl + "\" not existed or can not access.");
@@ -635,7 +639,7 @@ namespace LormeLin
         private EmailSetting GetEmailSettingForString(string emailSettingString)
         {
             var settings = Newtonsoft.Json.JsonConvert.DeserializeObject<EmailSetting>(emailSettingString);
-            return settings;
+            return settings ?? new EmailSetting();
         }
 
         [SecurityPermission(SecurityAction.Demand)]
@@ -665,7 +669,7 @@ namespace LormeLin
                 catch (WebException ex)
                 {
                     httpRes = ex.Response as HttpWebResponse;
-                    if (httpRes != null)
+                    if (httpRes == null)
                     {
                         if (OnError != null)
                             OnError("1001", "url \"" + fileUrl + "\" not existed or can not access.");

@@ -341,7 +341,7 @@ namespace LormeLin
                 catch (WebException ex)
                 {
                     webResponse = ex.Response as HttpWebResponse;
-                    if (webResponse != null)
+                    if (webResponse == null)
                     {
                         OnError("1001", "url \"" + fileUrl + "\" not existed or can not access.");
                         return;
