@@ -33,11 +33,11 @@ namespace LormeLin
         private const int BUFFER_SIZE = 4096;
         private const int DEFAULT_TIMEOUT = 300000;
 
-        public const string _IID_IDispatch = "{00020400-0000-0000-C000-000000000046}";
+        public const string _IID_IDispatch = "{00020400-0000-0000-c000-000000000046}";
         public const string _IID_IDispatchEx = "{a6ef9860-c720-11d0-9337-00a0c90dcaa9}";
-        public const string _IID_IPersistStorage = "{0000010A-0000-0000-C000-000000000046}";
-        public const string _IID_IPersistStream = "{00000109-0000-0000-C000-000000000046}";
-        public const string _IID_IPersistPropertyBag = "{37D84F60-42CB-11CE-8135-00AA004BB851}";
+        public const string _IID_IPersistStorage = "{0000010a-0000-0000-c000-000000000046}";
+        public const string _IID_IPersistStream = "{00000109-0000-0000-c000-000000000046}";
+        public const string _IID_IPersistPropertyBag = "{37d84f60-42cb-11ce-8135-00aa004bb851}";
 
         public const int INTERFACESAFE_FOR_UNTRUSTED_CALLER = 0x00000001;
         public const int INTERFACESAFE_FOR_UNTRUSTED_DATA = 0x00000002;
