@@ -38,6 +38,7 @@ namespace LormeLin
         private const int BUFFER_SIZE = 4096;
         private const int DEFAULT_TIMEOUT = 300000;
         private PdfPrintDocument pdfdocument;
+        private HttpWebRequest m_request;
 
         protected bool m_downloading = false;
         protected bool m_hasError = false;
@@ -280,6 +281,7 @@ namespace LormeLin
 
                     HttpWebRequest httpReq = (HttpWebRequest)WebRequest.Create(tempurl);
                     httpReq.Timeout = DEFAULT_TIMEOUT;
+                    m_request = httpReq;
 
                     HttpWebResponse httpRes;
                     try
@@ -470,6 +472,7 @@ namespace LormeLin
                     OnFileDownloadStarted(fileName);
                 HttpWebRequest httpReq = (HttpWebRequest)WebRequest.Create(fileUrl);
                 httpReq.Timeout = DEFAULT_TIMEOUT;
+                m_request = httpReq;
                 HttpWebResponse httpRes;
                 try
                 {
@@ -650,6 +653,8 @@ namespace LormeLin
 
         public void CancelAction()
         {
+            if (m_request != null)
+                m_request.Abort();
         }
         [SecurityPermission(SecurityAction.Demand)]
         public void PrintWork(string fileUrl, string fileName)
@@ -661,6 +666,7 @@ namespace LormeLin
                     OnFileDownloadStarted(fileName);
                 HttpWebRequest httpReq = (HttpWebRequest)WebRequest.Create(fileUrl);
                 httpReq.Timeout = DEFAULT_TIMEOUT;
+                m_request = httpReq;
                 HttpWebResponse httpRes;
                 try
                 {
@@ -757,6 +763,7 @@ namespace LormeLin
                 }
                 if (OnPrintStarted != null)
                     OnPrintStarted(fileName);
+                string printedFileName = fileName;
 
                 fileName = fileName.Replace(".tiff", ".pdf");
                 fileName = fileName.Replace(".tif", ".pdf");
@@ -828,6 +835,8 @@ namespace LormeLin
                         pdfdocument = new PdfPrintDocument();
                         pdfdocument.InitializeComponent();
                         pdfdocument.DoFilePrint(true, filePath);
+                        if (OnPrintFinished != null)
+                            OnPrintFinished(printedFileName);
                     }
                     catch (Exception ex)
                     {

@@ -470,11 +470,15 @@ namespace LormeLin
         }
         public void Print()
         {
-            MessageBox.Show("Print");
+            DocumentProcessAx documentProcess = new DocumentProcessAx();
+            documentProcess.OnError += OnError;
+            documentProcess.PrintAsync(WebFileUrl, WebFileName);
         }
         public void Email()
         {
-            MessageBox.Show("Email");
+            DocumentProcessAx documentProcess = new DocumentProcessAx();
+            documentProcess.OnError += OnError;
+            documentProcess.EmailAsync(WebFileUrl, WebFileName, "");
         }
         public int GetInterfaceSafetyOptions(ref Guid riid,
            ref int pdwSupportedOptions,
