@@ -18,7 +18,6 @@ namespace LormeLin
             webBrowser1.Dock = DockStyle.Fill;
             webBrowser1.DocumentComplete += new DWebBrowserEvents2_DocumentCompleteEventHandler(webBrowser1_DocumentComplete);
             this.Controls.Add(webBrowser1);
-            this.Text = "Print";
         }
 
         public void DoFilePrint(bool showPrintDialog, string filePath)
