@@ -76,7 +76,7 @@ namespace LormeLin.Tests
         {
             string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
             Until(() => Directory.Exists(folder) && Directory.GetFiles(folder, title + "*")
-                .Any(f => File.ReadAllText(f).StartsWith("%PDF") && File.ReadAllText(f).TrimEnd().EndsWith("%%EOF")));
+                .Select(File.ReadAllText).Any(pdf => pdf.StartsWith("%PDF") && pdf.TrimEnd().EndsWith("%%EOF")));
         }
 
         private void Serve()
