@@ -438,9 +438,12 @@ namespace LormeLin
                 }
                 try
                 {
+                    Invoke(new MethodInvoker(delegate
+                    {
                         axFramerMain.Close();
                         axFramerMain.Open(localFilePath, true, null, null, null);
                         axFramerMain.Activate();
+                    }));
                 }
                 catch (Exception e)
                 {

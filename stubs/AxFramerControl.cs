@@ -1,6 +1,6 @@
 // Stand-in for the DSOFramer Office-document control (AxDSOFramer.AxFramerControl); Office itself is a host
 // program that is not rebuilt here. Open shows the opened file's name in the control, Close clears it.
-// The viewer calls it from its download thread, so each call runs on the control's own thread. See README.md.
+// Like the ActiveX control, it takes calls only on the thread that created it. See README.md.
 using System;
 using System.ComponentModel;
 using System.IO;
@@ -41,9 +41,8 @@ namespace AxDSOFramer
         private void OnControlThread(MethodInvoker action)
         {
             if (InvokeRequired)
-                Invoke(action);
-            else
-                action();
+                throw new InvalidOperationException("The control was called from a thread other than the one that created it.");
+            action();
         }
     }
 }

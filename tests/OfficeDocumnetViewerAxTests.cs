@@ -30,7 +30,7 @@ namespace LormeLin.Tests
                 OfficeDocumnetViewerAx viewer = Viewer("notes.txt");
                 page.Controls.Add(viewer);
                 page.Show();
-                Until(() => viewer.Controls[0].Text == "notes.txt");
+                Until(() => viewer.Controls[0].Text == "notes.txt" || HasEvent("error"));
                 Assert.Equal(new[] { "loaded", "started notes.txt", "finished notes.txt" }, Events);
                 Assert.Equal(Notes, File.ReadAllBytes(Path.Combine(Temp, "notes.txt")));
             }
