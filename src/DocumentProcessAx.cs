@@ -315,6 +315,7 @@ namespace LormeLin
                                     OnError("1001", "url \"" + tempurl + "\" not existed or can not access.");
                                 break;
                         }
+                        httpRes.Close();
                         continue;
                     }
                     long totalBytes = httpRes.ContentLength;
@@ -505,6 +506,7 @@ namespace LormeLin
                                 OnError("1001", "url \"" + fileUrl + "\" not existed or can not access.");
                             break;
                     }
+                    httpRes.Close();
                     return;
                 }
                 long totalBytes = httpRes.ContentLength;
@@ -699,6 +701,7 @@ namespace LormeLin
                                 OnError("1001", "url \"" + fileUrl + "\" not existed or can not access.");
                             break;
                     }
+                    httpRes.Close();
                     return;
                 }
                 long totalBytes = httpRes.ContentLength;

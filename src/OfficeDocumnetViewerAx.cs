@@ -363,6 +363,7 @@ namespace LormeLin
                             OnError("1001", "url \"" + fileUrl + "\" not existed or can not access.");
                             break;
                     }
+                    webResponse.Close();
                     return;
 
                 }
