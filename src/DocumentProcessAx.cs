@@ -351,7 +351,7 @@ namespace LormeLin
                             recBytes = recBytes + readCount;
                             if (OnFileDownloadProgressChanged != null)
                             {
-                                OnFileDownloadProgressChanged(file, recBytes, totalBytes, (int)(100 * recBytes / totalBytes));
+                                OnFileDownloadProgressChanged(file, recBytes, totalBytes, totalBytes > 0 ? (int)(100 * recBytes / totalBytes) : 0);
                             }
                         } while (readCount > 0);
                     }
@@ -542,7 +542,7 @@ namespace LormeLin
                         recBytes = recBytes + readCount;
                         if (OnFileDownloadProgressChanged != null)
                         {
-                            OnFileDownloadProgressChanged(fileName, recBytes, totalBytes, (int)(100 * recBytes / totalBytes));
+                            OnFileDownloadProgressChanged(fileName, recBytes, totalBytes, totalBytes > 0 ? (int)(100 * recBytes / totalBytes) : 0);
                         }
                     } while (readCount > 0);
                 }
@@ -736,7 +736,7 @@ namespace LormeLin
                         recBytes = recBytes + readCount;
                         if (OnFileDownloadProgressChanged != null)
                         {
-                            OnFileDownloadProgressChanged(fileName, recBytes, totalBytes, (int)(100 * recBytes / totalBytes));
+                            OnFileDownloadProgressChanged(fileName, recBytes, totalBytes, totalBytes > 0 ? (int)(100 * recBytes / totalBytes) : 0);
                         }
                     } while (readCount > 0);
                 }
