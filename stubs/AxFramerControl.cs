@@ -22,27 +22,29 @@ namespace AxDSOFramer
 
         public void Open(object document, object readOnly, object progId, object webUsername, object webPassword)
         {
+            CheckThread();
             string path = (string)document;
             if (!File.Exists(path))
                 throw new FileNotFoundException("Cannot open the document.", path);
-            OnControlThread(() => Text = Path.GetFileName(path));
+            Text = Path.GetFileName(path);
         }
 
         public void Close()
         {
-            OnControlThread(() => Text = "");
+            CheckThread();
+            Text = "";
         }
 
         public void Activate()
         {
-            OnControlThread(() => Focus());
+            CheckThread();
+            Focus();
         }
 
-        private void OnControlThread(MethodInvoker action)
+        private void CheckThread()
         {
             if (InvokeRequired)
                 throw new InvalidOperationException("The control was called from a thread other than the one that created it.");
-            action();
         }
     }
 }
