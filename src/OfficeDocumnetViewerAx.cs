@@ -81,25 +81,25 @@ namespace LormeLin
         {
             add
             {
-                ControlLoadedHandler ht;
-                ControlLoadedHandler value2;
+                ControlLoadedHandler handler;
+                ControlLoadedHandler newHandler;
                 do
                 {
-                    ht = this.controlLoaded;
-                    value2 = (ControlLoadedHandler)System.Delegate.Combine(ht, value);
+                    handler = this.controlLoaded;
+                    newHandler = (ControlLoadedHandler)System.Delegate.Combine(handler, value);
                 }
-                while (Interlocked.CompareExchange(ref this.controlLoaded, value2, ht) != ht);
+                while (Interlocked.CompareExchange(ref this.controlLoaded, newHandler, handler) != handler);
             }
             remove
             {
                 ControlLoadedHandler handler;
-                ControlLoadedHandler value2;
+                ControlLoadedHandler newHandler;
                 do
                 {
                     handler = this.controlLoaded;
-                    value2 = (ControlLoadedHandler)System.Delegate.Remove(handler, value);
+                    newHandler = (ControlLoadedHandler)System.Delegate.Remove(handler, value);
                 }
-                while (Interlocked.CompareExchange(ref this.controlLoaded, value2, handler) != handler);
+                while (Interlocked.CompareExchange(ref this.controlLoaded, newHandler, handler) != handler);
             }
         }
 
@@ -123,25 +123,25 @@ namespace LormeLin
         {
             add
             {
-                FileDownloadStartedHandler handler2;
-                FileDownloadStartedHandler value2;
+                FileDownloadStartedHandler handler;
+                FileDownloadStartedHandler newHandler;
                 do
                 {
-                    handler2 = this.fileDownloadStarted;
-                    value2 = (FileDownloadStartedHandler)System.Delegate.Combine(handler2, value);
+                    handler = this.fileDownloadStarted;
+                    newHandler = (FileDownloadStartedHandler)System.Delegate.Combine(handler, value);
                 }
-                while (Interlocked.CompareExchange(ref this.fileDownloadStarted, value2, handler2) != handler2);
+                while (Interlocked.CompareExchange(ref this.fileDownloadStarted, newHandler, handler) != handler);
             }
             remove
             {
-                FileDownloadStartedHandler handler2;
-                FileDownloadStartedHandler value2;
+                FileDownloadStartedHandler handler;
+                FileDownloadStartedHandler newHandler;
                 do
                 {
-                    handler2 = this.fileDownloadStarted;
-                    value2 = (FileDownloadStartedHandler)System.Delegate.Remove(handler2, value);
+                    handler = this.fileDownloadStarted;
+                    newHandler = (FileDownloadStartedHandler)System.Delegate.Remove(handler, value);
                 }
-                while (Interlocked.CompareExchange(ref this.fileDownloadStarted, value2, handler2) != handler2);
+                while (Interlocked.CompareExchange(ref this.fileDownloadStarted, newHandler, handler) != handler);
             }
         }
 
@@ -167,25 +167,25 @@ namespace LormeLin
         {
             add
             {
-                FileDownloadFinishedHandler handler2;
-                FileDownloadFinishedHandler value2;
+                FileDownloadFinishedHandler handler;
+                FileDownloadFinishedHandler newHandler;
                 do
                 {
-                    handler2 = this.fileDownloadFinished;
-                    value2 = (FileDownloadFinishedHandler)System.Delegate.Combine(handler2, value);
+                    handler = this.fileDownloadFinished;
+                    newHandler = (FileDownloadFinishedHandler)System.Delegate.Combine(handler, value);
                 }
-                while (Interlocked.CompareExchange(ref this.fileDownloadFinished, value2, handler2) != handler2);
+                while (Interlocked.CompareExchange(ref this.fileDownloadFinished, newHandler, handler) != handler);
             }
             remove
             {
-                FileDownloadFinishedHandler handler2;
-                FileDownloadFinishedHandler value2;
+                FileDownloadFinishedHandler handler;
+                FileDownloadFinishedHandler newHandler;
                 do
                 {
-                    handler2 = this.fileDownloadFinished;
-                    value2 = (FileDownloadFinishedHandler)System.Delegate.Remove(handler2, value);
+                    handler = this.fileDownloadFinished;
+                    newHandler = (FileDownloadFinishedHandler)System.Delegate.Remove(handler, value);
                 }
-                while (Interlocked.CompareExchange(ref this.fileDownloadFinished, value2, handler2) != handler2);
+                while (Interlocked.CompareExchange(ref this.fileDownloadFinished, newHandler, handler) != handler);
             }
         }
 
@@ -210,25 +210,25 @@ namespace LormeLin
         {
             add
             {
-                FileDownloadProgressChangedHandler handler2;
-                FileDownloadProgressChangedHandler value2;
+                FileDownloadProgressChangedHandler handler;
+                FileDownloadProgressChangedHandler newHandler;
                 do
                 {
-                    handler2 = this.fileDownloadProgressChanged;
-                    value2 = (FileDownloadProgressChangedHandler)System.Delegate.Combine(handler2, value);
+                    handler = this.fileDownloadProgressChanged;
+                    newHandler = (FileDownloadProgressChangedHandler)System.Delegate.Combine(handler, value);
                 }
-                while (Interlocked.CompareExchange(ref this.fileDownloadProgressChanged, value2, handler2) != handler2);
+                while (Interlocked.CompareExchange(ref this.fileDownloadProgressChanged, newHandler, handler) != handler);
             }
             remove
             {
-                FileDownloadProgressChangedHandler handler2;
-                FileDownloadProgressChangedHandler value2;
+                FileDownloadProgressChangedHandler handler;
+                FileDownloadProgressChangedHandler newHandler;
                 do
                 {
-                    handler2 = this.fileDownloadProgressChanged;
-                    value2 = (FileDownloadProgressChangedHandler)System.Delegate.Remove(handler2, value);
+                    handler = this.fileDownloadProgressChanged;
+                    newHandler = (FileDownloadProgressChangedHandler)System.Delegate.Remove(handler, value);
                 }
-                while (Interlocked.CompareExchange(ref this.fileDownloadProgressChanged, value2, handler2) != handler2);
+                while (Interlocked.CompareExchange(ref this.fileDownloadProgressChanged, newHandler, handler) != handler);
             }
         }
 
@@ -268,25 +268,25 @@ namespace LormeLin
         {
             add
             {
-                ErrorHandler handler2;
-                ErrorHandler value2;
+                ErrorHandler handler;
+                ErrorHandler newHandler;
                 do
                 {
-                    handler2 = this.errorOccurred;
-                    value2 = (ErrorHandler)System.Delegate.Combine(handler2, value);
+                    handler = this.errorOccurred;
+                    newHandler = (ErrorHandler)System.Delegate.Combine(handler, value);
                 }
-                while (Interlocked.CompareExchange(ref this.errorOccurred, value2, handler2) != handler2);
+                while (Interlocked.CompareExchange(ref this.errorOccurred, newHandler, handler) != handler);
             }
             remove
             {
-                ErrorHandler handler2;
-                ErrorHandler value2;
+                ErrorHandler handler;
+                ErrorHandler newHandler;
                 do
                 {
-                    handler2 = this.errorOccurred;
-                    value2 = (ErrorHandler)System.Delegate.Remove(handler2, value);
+                    handler = this.errorOccurred;
+                    newHandler = (ErrorHandler)System.Delegate.Remove(handler, value);
                 }
-                while (Interlocked.CompareExchange(ref this.errorOccurred, value2, handler2) != handler2);
+                while (Interlocked.CompareExchange(ref this.errorOccurred, newHandler, handler) != handler);
             }
         }
 
@@ -311,9 +311,9 @@ namespace LormeLin
             {
                 if (!m_downloading)
                 {
-                    OpenHandler waz = new OpenHandler(OpenWork);
+                    OpenHandler handler = new OpenHandler(OpenWork);
                     m_downloading = true;
-                    waz.BeginInvoke(fileUrl, fileName, null, null);
+                    handler.BeginInvoke(fileUrl, fileName, null, null);
                 }
             }
             catch (Exception e)
