@@ -148,8 +148,7 @@ namespace LormeLin
                     if (strDefaultPrinter != fPrinterName)
                         localPrintsList.Add(fPrinterName);
                 }
-                String prints = Newtonsoft.Json.JsonConvert.SerializeObject(localPrintsList.ToArray());
-                return prints;
+                return Newtonsoft.Json.JsonConvert.SerializeObject(localPrintsList.ToArray());
             }
         }
 
@@ -163,8 +162,7 @@ namespace LormeLin
                 {
                     paperSizeList.Add(pd.PrinterSettings.PaperSizes[i].PaperName);
                 }
-                String prints = Newtonsoft.Json.JsonConvert.SerializeObject(paperSizeList.ToArray());
-                return prints;
+                return Newtonsoft.Json.JsonConvert.SerializeObject(paperSizeList.ToArray());
             }
 
         }
@@ -238,7 +236,7 @@ namespace LormeLin
             {
                 setting = GetEmailSettingForString(mailClientSettings);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 setting = new EmailSetting();
             }
@@ -462,7 +460,7 @@ namespace LormeLin
             {
                 setting = GetEmailSettingForString(mailClientSettings);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 setting = new EmailSetting();
             }
@@ -717,8 +715,7 @@ namespace LormeLin
                     return;
                 }
                 long recBytes = 0;
-                int bufferSize = BUFFER_SIZE;
-                bufferSize = 9000;
+                int bufferSize = 9000;
 
                 byte[] buffer = new byte[bufferSize];
                 int readCount = 0;
@@ -788,7 +785,7 @@ namespace LormeLin
                         File.Delete(file.FullName);
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
 
                 }
@@ -820,7 +817,6 @@ namespace LormeLin
                     memoryStream.Close();
                 }
                 {
-                    bool ft1 = false;
                     //Release a form
                     try
                     {
@@ -843,8 +839,7 @@ namespace LormeLin
                     }
                     catch (Exception ex)
                     {
-                        ft1 = PdfPrintDocument.showprintwindow();
-                        if (ft1)
+                        if (PdfPrintDocument.showprintwindow())
                         {
                             OnError("2000", "Previous Print Window is not Closed!");
                         }
